@@ -4,6 +4,31 @@ using System.Runtime.InteropServices;
 internal partial class Module1
 {
 	/// <summary>
+	/// One pass of the box blur, written transposed: dst[i * height + j] is the sum of row j's
+	/// pixels i - size + 1 to i + size, clamped to the row, divided by 2 * size.
+	/// </summary>
+	internal unsafe static void bav(pngQuant* b, byte* src, byte* dst, uint width, uint height, uint size)
+	{
+		for (uint row = 0U; row < height; row++)
+		{
+			byte* line = (byte*)((int)(row * width) + (nint)src);
+			// The running sum starts as the window before column 0 and each step drops its left
+			// pixel and adds the next one on the right.
+			uint sum = 0U;
+			for (int index = -(int)size; index < (int)size; index++)
+			{
+				sum = sum + *(byte*)((nint)line + Math.Clamp(index, 0, (int)width - 1));
+			}
+			for (uint column = 0U; column < width; column++)
+			{
+				sum = sum - *(byte*)((nint)line + Math.Clamp((int)column - (int)size, 0, (int)width - 1));
+				sum = sum + *(byte*)((nint)line + Math.Clamp((int)(column + size), 0, (int)width - 1));
+				*(byte*)((nint)dst + (int)(column * height + row)) = (byte)(sum / (size * 2U));
+			}
+		}
+	}
+
+	/// <summary>
 	/// Grey dilation: each output byte is the max of the pixel and its four direct neighbours, with
 	/// edges clamped to the nearest pixel. dst must not overlap src, because rows already written
 	/// are read again as previous rows.
@@ -298,6 +323,24 @@ internal partial class Module1
 	}
 
 	/// <summary>
+	/// The box's error: over its colors histogram items from index ind, the colour difference to
+	/// the box colour times the item's perceptual weight at +20.
+	/// </summary>
+	internal unsafe static double bbk(pngQuant* b, box_* box, int achv)
+	{
+		f_pixel average = *(f_pixel*)box;
+		double error = 0.0;
+		uint colors = (uint)(*(int*)((nint)box + 60));
+		hist_item_* item = (hist_item_*)((int)((uint)(*(int*)((nint)box + 56)) * 32U) + (nint)achv);
+		for (uint index = 0U; index < colors; index++)
+		{
+			error = error + (double)Module1.bbt(b, average, *(f_pixel*)item) * (double)(*(float*)((nint)item + 20));
+			item = (hist_item_*)((nint)item + 32);
+		}
+		return error;
+	}
+
+	/// <summary>
 	/// True when the summed box errors stay within target_mse times the double at hist + 8. A
 	/// negative box error means it has not been computed yet.
 	/// </summary>
@@ -358,6 +401,34 @@ internal partial class Module1
 			return false;
 		}
 		return true;
+	}
+
+	/// <summary>
+	/// Frees a pool: each block holds the next block's address at +16.
+	/// </summary>
+	internal unsafe static void bbs(pngQuant* b, int m)
+	{
+		while (m != 0)
+		{
+			int next = *(int*)((nint)m + 16);
+			Module1.free(m);
+			m = next;
+		}
+	}
+
+	/// <summary>
+	/// The squared colour difference. Colours are premultiplied, so each channel counts the larger
+	/// of its difference blended on black and on white.
+	/// </summary>
+	internal unsafe static float bbt(pngQuant* b, f_pixel px, f_pixel py)
+	{
+		float alphas = py.a - px.a;
+		float red = px.r - py.r;
+		float green = px.g - py.g;
+		float blue = px.b - py.b;
+		return Math.Max(red * red, (red + alphas) * (red + alphas)) +
+			Math.Max(green * green, (green + alphas) * (green + alphas)) +
+			Math.Max(blue * blue, (blue + alphas) * (blue + alphas));
 	}
 
 	internal unsafe static float bbu(pngQuant* b, f_pixel px, f_pixel py)
@@ -501,6 +572,11 @@ internal partial class Module1
 		{
 			Module1.bee(b, second);
 		}
+	}
+
+	internal unsafe static void bcs(pngQuant* b, uint x)
+	{
+		Module1.free(x);
 	}
 
 	/// <summary>
@@ -660,6 +736,11 @@ internal partial class Module1
 			result = 1;
 		}
 		return result;
+	}
+
+	internal unsafe static void bee(pngQuant* b, uint x)
+	{
+		Module1.free(x);
 	}
 
 	/// <summary>
@@ -856,6 +937,20 @@ internal partial class Module1
 			bfu(data);
 			*(int*)b = 0;
 		}
+	}
+
+	/// <summary>
+	/// Drops a reference to Data_t and frees the strings and the block with the last one.
+	/// </summary>
+	internal unsafe static uint bfu(uint data)
+	{
+		uint count = (uint)System.Threading.Interlocked.Decrement(ref *(int*)((nint)data + 8));
+		if (count == 0U)
+		{
+			bfv((_bstr_t.Data_t*)data);
+			delete((void*)data);
+		}
+		return count;
 	}
 
 	/// <summary>
@@ -1184,5 +1279,23 @@ internal partial class Module1
 			}
 			while (row < divhb + 1);
 		}
+	}
+
+	internal unsafe static char* bxn(sbyte* s)
+	{
+		if (s == null)
+		{
+			return null;
+		}
+		char* text;
+		fixed (char* wide = new string(s))
+		{
+			text = SysAllocString(wide);
+		}
+		if (text == null)
+		{
+			_com_issue_error(-2147024882);
+		}
+		return text;
 	}
 }
