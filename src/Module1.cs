@@ -498,7 +498,7 @@ internal partial class Module1
 			float squaredDistance = Module1.bbt(b, nodePixel, needlePixel);
 			// The radius tests below work on plain distances, so bbt's result is square-rooted
 			// first.
-			float distance = (float)Math.Sqrt((double)squaredDistance);
+			float distance = (float)Math.Sqrt(squaredDistance);
 			if (distance < *(float*)best_candidate &&
 				*(int*)((nint)best_candidate + 8) != *(int*)((nint)node + 20))
 			{
@@ -554,7 +554,7 @@ internal partial class Module1
 		double exponent = 0.5499 / gamma;
 		do
 		{
-			*(float*)((nint)(4 * index) + (nint)gamma_lut) = (float)Math.Pow((double)index / 255.0, exponent);
+			*(float*)((nint)(4 * index) + (nint)gamma_lut) = (float)Math.Pow(index / 255.0, exponent);
 			index = index + 1;
 		}
 		while (index < 256);
@@ -598,7 +598,7 @@ internal partial class Module1
 				{
 					Module1.free(data);
 				}
-				Module1.free((void*)chunk);
+				Module1.free(chunk);
 				chunk = next;
 			}
 			while (next != null);
@@ -635,7 +635,7 @@ internal partial class Module1
 				{
 					Module1.free(data);
 				}
-				Module1.free((void*)chunk);
+				Module1.free(chunk);
 				chunk = next;
 			}
 			while (next != null);
@@ -659,7 +659,7 @@ internal partial class Module1
 		}
 		else
 		{
-			double value = (double)quality;
+			double value = quality;
 			// This is positive only below quality 16. Quality 1 adds about 0.015, for a total near
 			// 0.019, while quality 50 adds nothing and gives about 0.0016.
 			double extra = 0.016 / (value + 0.001) - 0.001;
@@ -692,14 +692,14 @@ internal partial class Module1
 		// hold it: a block ending in 08 moves by 8, one ending in 00 by 16. The 16 extra bytes
 		// cover the largest shift. The shift is stored XOR 89 in that byte, and bde undoes it with
 		// the same constant, so the two must change together.
-		uint offset = (uint)(int)(16 - ((nint)block & 15));
+		uint offset = (uint)(16 - ((nint)block & 15));
 		block = (byte*)((int)offset + (nint)block);
 		if (0 != ((nint)block & 15))
 		{
 			return null;
 		}
 		*(sbyte*)((nint)block - 1) = (sbyte)((byte)offset ^ 89);
-		return (void*)block;
+		return block;
 	}
 
 	internal unsafe static void bde(void* inptr)
@@ -715,7 +715,7 @@ internal partial class Module1
 
 	internal unsafe static void bdn(hist_item_* item, float diff)
 	{
-		*(float*)((nint)item + 16) = (float)((float)Math.Sqrt((double)(diff + 1f)) * 
+		*(float*)((nint)item + 16) = (float)((float)Math.Sqrt(diff + 1f) * 
 			((double)(*(float*)((nint)item + 20)) + (double)(*(float*)((nint)item + 16))));
 	}
 
@@ -880,7 +880,7 @@ internal partial class Module1
 			// If anything throws before construction finishes, the block is deleted here.
 			if (!constructed)
 			{
-				delete((void*)data);
+				delete(data);
 			}
 		}
 		*(int*)b = (int)result;
@@ -918,7 +918,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				delete((void*)data);
+				delete(data);
 			}
 		}
 		*(int*)b = (int)result;
@@ -1053,7 +1053,7 @@ internal partial class Module1
 					{
 						*(int*)((nint)b + 1008) = *(int*)((nint)b + 1008) - 1;
 					}
-					if ((nint)packet == (nint)(nuint)(uint)(*(int*)((nint)b + 1000)))
+					if ((nint)packet == (nint)(uint)(*(int*)((nint)b + 1000)))
 					{
 						*(int*)((nint)b + 1000) = (int)nextPacket;
 						if (nextPacket != null)
@@ -1076,7 +1076,7 @@ internal partial class Module1
 							*(int*)((nint)previousPacket + 84) = (int)nextPacket;
 						}
 					}
-					if ((nint)packet == (nint)(nuint)(uint)(*(int*)((nint)b + 996)))
+					if ((nint)packet == (nint)(uint)(*(int*)((nint)b + 996)))
 					{
 						*(int*)((nint)b + 996) = (int)previousPacket;
 						if (previousPacket != null)
@@ -1084,7 +1084,7 @@ internal partial class Module1
 							*(int*)((nint)previousPacket + 84) = 0;
 						}
 					}
-					CoTaskMemFree((void*)packet);
+					CoTaskMemFree(packet);
 					*(int*)((nint)b + 1012) = *(int*)((nint)b + 1012) - 1;
 				}
 				packet = nextPacket;
@@ -1104,7 +1104,7 @@ internal partial class Module1
 					if (*(byte*)((nint)item + 56) == app_id)
 					{
 						send_queue_* previousItem = (send_queue_*)(*(int*)((nint)item + 72));
-						if ((nint)item == (nint)(nuint)(uint)(*(int*)((nint)b + 800)))
+						if ((nint)item == (nint)(uint)(*(int*)((nint)b + 800)))
 						{
 							*(int*)((nint)b + 800) = (int)nextItem;
 							if (nextItem != null)
@@ -1127,7 +1127,7 @@ internal partial class Module1
 								*(int*)((nint)previousItem + 76) = (int)nextItem;
 							}
 						}
-						if ((nint)item == (nint)(nuint)(uint)(*(int*)((nint)b + 796)))
+						if ((nint)item == (nint)(uint)(*(int*)((nint)b + 796)))
 						{
 							*(int*)((nint)b + 796) = (int)previousItem;
 							if (previousItem != null)
@@ -1140,7 +1140,7 @@ internal partial class Module1
 						{
 							CoTaskMemFree(data);
 						}
-						CoTaskMemFree((void*)item);
+						CoTaskMemFree(item);
 					}
 					item = nextItem;
 				}
