@@ -715,7 +715,7 @@ internal partial class Module1
 
 	internal unsafe static void bdn(hist_item_* item, float diff)
 	{
-		*(float*)((nint)item + 16) = (float)((float)Math.Sqrt(diff + 1f) * 
+		*(float*)((nint)item + 16) = (float)((float)Math.Sqrt(diff + 1f) *
 			((double)(*(float*)((nint)item + 20)) + (double)(*(float*)((nint)item + 16))));
 	}
 
