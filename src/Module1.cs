@@ -268,13 +268,13 @@ internal partial class Module1
 		uint index = 0U;
 		if (0U < boxes)
 		{
-			box_* box = (box_*)((nint)bv + 24);
+			box_* box = bv;
 			do
 			{
-				if ((uint)(*(int*)((nint)box - 4 + 40)) >= 2U)
+				if ((uint)(*(int*)((nint)box + 60)) >= 2U)
 				{
-					float varianceG = *(float*)box;
-					float varianceB = *(float*)((nint)box + 4);
+					float varianceG = *(float*)((nint)box + 24);
+					float varianceB = *(float*)((nint)box + 28);
 					float largest;
 					if (varianceG > varianceB)
 					{
@@ -284,13 +284,13 @@ internal partial class Module1
 					{
 						largest = varianceB;
 					}
-					float varianceR = *(float*)((nint)box - 4);
+					float varianceR = *(float*)((nint)box + 20);
 					if (varianceR > largest)
 					{
 						largest = varianceR;
 					}
 					double colorVariance = largest;
-					float varianceA = *(float*)((nint)box - 8);
+					float varianceA = *(float*)((nint)box + 16);
 					double weight;
 					if (varianceA > colorVariance)
 					{
@@ -300,8 +300,8 @@ internal partial class Module1
 					{
 						weight = colorVariance;
 					}
-					double score = *(double*)((nint)box + 8) * weight;
-					double maxError = *(double*)((nint)box + 24);
+					double score = *(double*)((nint)box + 32) * weight;
+					double maxError = *(double*)((nint)box + 48);
 					if (maxError > max_mse)
 					{
 						// A box over max_mse has its score scaled by maxError / max_mse, so twice
@@ -353,10 +353,10 @@ internal partial class Module1
 		if (0U < boxes)
 		{
 			// The first pass adds only known errors, so it can fail early without calling bbk.
-			box_* error = (box_*)((nint)bv + 40);
+			double* error = (double*)((nint)bv + 40);
 			while (true)
 			{
-				double boxError = *(double*)error;
+				double boxError = *error;
 				if (boxError >= 0.0)
 				{
 					totalError = boxError + totalError;
@@ -370,21 +370,21 @@ internal partial class Module1
 				{
 					break;
 				}
-				error = (box_*)((nint)error + 64);
+				error = (double*)((nint)error + 64);
 			}
 		}
 		uint pending = 0U;
 		if (pending < boxes)
 		{
-			box_* error = (box_*)((nint)bv + 40);
+			double* error = (double*)((nint)bv + 40);
 			while (true)
 			{
 				// Missing errors are computed and cached in the box even when the result is false,
 				// so later calls reuse them.
-				if (*(double*)error < 0.0)
+				if (*error < 0.0)
 				{
 					double boxError = Module1.bbk(b, (box_*)((nint)error - 40), *(int*)hist);
-					*(double*)error = boxError;
+					*error = boxError;
 					totalError = boxError + totalError;
 				}
 				if (totalError > target_mse)
@@ -396,7 +396,7 @@ internal partial class Module1
 				{
 					return true;
 				}
-				error = (box_*)((nint)error + 64);
+				error = (double*)((nint)error + 64);
 			}
 			return false;
 		}
@@ -1003,16 +1003,16 @@ internal partial class Module1
 
 	internal unsafe static void bgn(collaborationReader* b, ushort channel)
 	{
-		collaborationReader* section = (collaborationReader*)((nint)b + 548);
-		EnterCriticalSection((_RTL_CRITICAL_SECTION*)section);
+		_RTL_CRITICAL_SECTION* section = (_RTL_CRITICAL_SECTION*)((nint)b + 548);
+		EnterCriticalSection(section);
 		*(int*)((nint)b + 804) = (int)channel;
-		LeaveCriticalSection((_RTL_CRITICAL_SECTION*)section);
+		LeaveCriticalSection(section);
 	}
 
 	internal unsafe static void bgq(collaborationReader* b, byte app_id)
 	{
-		collaborationReader* section = (collaborationReader*)((nint)b + 548);
-		EnterCriticalSection((_RTL_CRITICAL_SECTION*)section);
+		_RTL_CRITICAL_SECTION* section = (_RTL_CRITICAL_SECTION*)((nint)b + 548);
+		EnterCriticalSection(section);
 		// Only the first entry with app_id is marked. This uses the lock at +548, the same one bgn
 		// takes.
 		applications_queue_* application = (applications_queue_*)(*(int*)((nint)b + 768));
@@ -1025,7 +1025,7 @@ internal partial class Module1
 			}
 			application = (applications_queue_*)(*(int*)((nint)application + 228));
 		}
-		LeaveCriticalSection((_RTL_CRITICAL_SECTION*)section);
+		LeaveCriticalSection(section);
 	}
 
 	/// <summary>
