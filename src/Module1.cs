@@ -493,9 +493,7 @@ internal partial class Module1
 	{
 		while (true)
 		{
-			f_pixel needlePixel = *needle;
-			f_pixel nodePixel = *(f_pixel*)node;
-			float squaredDistance = Module1.bbt(b, nodePixel, needlePixel);
+			float squaredDistance = Module1.bbt(b, *(f_pixel*)node, *needle);
 			// The radius tests below work on plain distances, so bbt's result is square-rooted
 			// first.
 			float distance = (float)Math.Sqrt(squaredDistance);
@@ -698,7 +696,7 @@ internal partial class Module1
 		{
 			return null;
 		}
-		*(sbyte*)((nint)block - 1) = (sbyte)((byte)offset ^ 89);
+		*(byte*)((nint)block - 1) = (byte)(offset ^ 89U);
 		return block;
 	}
 
